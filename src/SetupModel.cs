@@ -65,5 +65,6 @@ public sealed class SetupModel(bool installed) : INotifyPropertyChanged {
         Status = status < 0 ? $"Failed: 0x{status:X8}" : restart ? "Done. Restart the computer to finish." : "Done.";
     }
 
+    // A null name announces every property, so the derived Can* ones follow too.
     void Set<T>(ref T field, T value) { field = value; PropertyChanged?.Invoke(this, new(null)); }
 }
