@@ -9,7 +9,7 @@ namespace SolneRo.Setup;
 public sealed class SetupModel(bool installed) : INotifyPropertyChanged {
     string installFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "SolneRo"), status = "", lastError = "";
     bool? desktopShortcut = true, startWithWindows = true;
-    bool installed = installed, busy, noChange, removing, done, launchable;
+    bool installed = installed, busy, noChange, removing, done;
     int progress;
     LaunchAction action;
 
@@ -36,7 +36,7 @@ public sealed class SetupModel(bool installed) : INotifyPropertyChanged {
     public bool CanInstall => Idle && !installed && !removing;
     public bool CanRepair => Idle && installed && !removing;
     public bool CanUninstall => Idle && (installed || removing);
-    public bool CanLaunch => !busy && launchable;
+    public bool CanLaunch => !busy && done && action is LaunchAction.Install or LaunchAction.Repair;
     public bool CanClose => !busy;
 
     public void Install() => BeginRequested?.Invoke(LaunchAction.Install);
@@ -61,7 +61,7 @@ public sealed class SetupModel(bool installed) : INotifyPropertyChanged {
     }
 
     public void Completed(int status, bool restart) {
-        done = status >= 0; launchable = done && action is LaunchAction.Install or LaunchAction.Repair; Busy = false;
+        done = status >= 0; Busy = false;
         Status = status < 0 ? $"Failed: 0x{status:X8}" : restart ? "Done. Restart the computer to finish." : "Done.";
     }
 
