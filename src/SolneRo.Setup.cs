@@ -93,8 +93,9 @@ sealed class LanrevoBootstrapper : BootstrapperApplication {
             if(appUpdate) {
                 updateSucceeded = a.Status >= 0;
                 // The client is relaunched only after a successful update that needs no restart.
-                if(updateSucceeded && !needsRestart) Launch();
-            } else if(command.Display != Display.Full) window.Close();
+                if(updateSucceeded && !needsRestart) { Launch(); return; }
+            }
+            if(command.Display != Display.Full) window.Close();
         });
     }
 
@@ -152,9 +153,9 @@ sealed class LanrevoBootstrapper : BootstrapperApplication {
     }
 
     /// <summary>
-    /// In app-update mode the window stays open, and closing is left to Launch or the user.
+    /// Silent and embedded runs, app updates too, close the window; the full window is left to the user.
     /// </summary>
-    void Finish(int status) { exitCode=status; model.Completed(status,false); if(command.Display!=Display.Full && !appUpdate) window.Close(); }
+    void Finish(int status) { exitCode=status; model.Completed(status,false); if(command.Display!=Display.Full) window.Close(); }
     void Launch() {
         try {
             Process.Start(new ProcessStartInfo(Path.Combine(model.InstallFolder,"solnero.exe")){UseShellExecute=true});
