@@ -39,8 +39,8 @@ sealed class LanrevoBootstrapper : BootstrapperApplication {
             try {
                 bool hasPreviousFolder = engine.ContainsVariable("PreviousInstallFolder");
                 string? previousFolder = hasPreviousFolder ? engine.GetVariableString("PreviousInstallFolder") : null;
-                using var msi = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{B03B423C-5734-4FF5-9111-6645AD9E9518}_is1");
-                string? folder = msi?.GetValue("InstallLocation") as string;
+                using var uninstallKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{B03B423C-5734-4FF5-9111-6645AD9E9518}_is1");
+                string? folder = uninstallKey?.GetValue("InstallLocation") as string;
                 if(folder is not null) {
                     upgrading = true;
                     // The registry folder is used only when the PreviousInstallFolder variable is
