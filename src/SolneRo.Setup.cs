@@ -48,7 +48,7 @@ sealed class LanrevoBootstrapper : BootstrapperApplication {
                     // as an upgrade.
                     if(string.IsNullOrWhiteSpace(previousFolder) && SetupModel.ValidInstallFolder(folder)) previousFolder = folder;
                 }
-                if(!string.IsNullOrWhiteSpace(previousFolder)) model.InstallFolder = previousFolder!;
+                if(!string.IsNullOrWhiteSpace(previousFolder)) model.InstallFolder = previousFolder;
                 // Saved options are read only for an existing installation. Otherwise the model
                 // defaults stay.
                 if(installed || hasPreviousFolder) {
@@ -85,7 +85,7 @@ sealed class LanrevoBootstrapper : BootstrapperApplication {
             action == LaunchAction.Uninstall ? "Removing application files" : "Installing application files");
         Error += (_,a) => { engine.Log(LogLevel.Error,a.ErrorMessage); Dispatch(() => model.LastError=a.ErrorMessage); };
         ApplyComplete += (_,a) => Dispatch(() => {
-            bool needsRestart = (uint)a.Restart != 0;
+            bool needsRestart = a.Restart != ApplyRestart.None;
             // A failure keeps its status, success with a pending restart gives 3010, and plain
             // success gives 0.
             exitCode = a.Status < 0 ? a.Status : needsRestart ? 3010 : 0;
